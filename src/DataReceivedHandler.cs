@@ -1,0 +1,7 @@
+namespace TotalImport
+{
+    /// <summary>
+    /// Handler signature for data-received notifications.
+    /// </summary>
+    public delegate void DataReceivedHandler(object sender, DataReceivedEventArgs e);
+}
