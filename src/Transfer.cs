@@ -47,6 +47,7 @@ namespace TotalImport
         public void Start(Job job)
         {
             this.job = job;
+            FireStartedEvent(job.jobDescription);
             switch (job.jobType)
             {
                 case Job.JobType.DVD:
