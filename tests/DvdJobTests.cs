@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using TotalImport;
 using Xunit;
 
@@ -34,6 +35,39 @@ namespace Tests
             Assert.True(new FileInfo(Path.Combine(root, "out", "Show-DVD007-02.mpg")).Length > 0);
             Assert.Empty(Directory.GetFiles(Path.Combine(root, "temp")));
             Assert.Equal(100, percent);
+        }
+
+        [Fact]
+        public void CancelDuringTranscodeStopsTheEncoderAndRemovesPartialFiles()
+        {
+            Helpers.BinPath();
+            string root = Helpers.NewFolder();
+            string disc = Helpers.MakeDisc(Path.Combine(root, "disc"), 1);
+            Helpers.MakeClip(Path.Combine(disc, "video_ts", "vts_01_1.vob"), 120);
+            string temp = Path.Combine(root, "temp");
+            string output = Path.Combine(root, "out");
+            Directory.CreateDirectory(temp);
+            Directory.CreateDirectory(output);
+            Job job = Helpers.DVDJob(disc, temp, output);
+            job.sourceDVDsingle.titles[1].selected = true;
+            Data data = new Data();
+            data.jobList.Add(job);
+            Dispatcher dispatcher = new Dispatcher(data, new SonyChangerController());
+            ManualResetEvent cancelled = new ManualResetEvent(false);
+            dispatcher.TranscodeStatus += delegate (object sender, TranscodeEventArgs args)
+            {
+                if (args.status != null && args.status.StartsWith("frame="))
+                    dispatcher.Cancel(Data.ProgramState.transcoding);
+            };
+            dispatcher.TranscodeCancelled += delegate { cancelled.Set(); };
+
+            dispatcher.Start();
+
+            Assert.True(cancelled.WaitOne(60000));
+            Assert.Equal(Job.JobStatus.cancelled, job.jobStatus);
+            Assert.Empty(Directory.GetFiles(temp));
+            Thread.Sleep(1000);
+            Assert.Empty(Directory.GetFiles(output));
         }
 
         [Fact]
