@@ -301,8 +301,8 @@ namespace TotalImport
 						FireFinishedEvent();
 					}
 					break;
-				// File jobs start nothing here.
 				case Job.JobType.File:
+					SpawnFFMPEGProcessForSingleFile(job);
 					break;
 			}
 
@@ -321,13 +321,25 @@ namespace TotalImport
 
 		private void SpawnFFMPEGProcessForSingleFile( Job job )
 		{
+			worker.RunWorkerAsync( GenerateArgsSingleFile( job ) );
+			source = "File " + job.sourceSingleFileName;
 		}
 
 
+		/// <summary>
+		/// Names the output as GenerateArgsDVD does, with the source file's name in place of the
+		/// disc and title: prefix "Show" and "clip.avi" give "Show-clip.mpg".
+		/// </summary>
 		private string GenerateArgsSingleFile( Job job )
 		{
-			String strArgs = "";
-			return strArgs;
+			string encodedFilename;
+			if ( job.useAsFileName )
+				encodedFilename = job.destFilenamePrefix + ".mpg";
+			else if ( job.destFilenamePrefix != "" )
+				encodedFilename = job.destFilenamePrefix + "-" + System.IO.Path.GetFileNameWithoutExtension( job.sourceSingleFileName ) + ".mpg";
+			else
+				encodedFilename = System.IO.Path.GetFileNameWithoutExtension( job.sourceSingleFileName ) + ".mpg";
+			return GenerateArgs( job , job.sourceSingleFilePath + job.sourceSingleFileName , job.destSingle.path + encodedFilename );
 		}
 
 		/// <summary>
@@ -337,7 +349,6 @@ namespace TotalImport
 		private string GenerateArgsDVD( Job job )
 		{
 			string encodedFilename;
-			bool streamCopy = job.streamCopyVideo;
 			// The disc's own prefix takes precedence over the job's destination prefix.
 			if ( job.currentDVD.outputPrefix != "" )
 			{
@@ -379,7 +390,16 @@ namespace TotalImport
 			}
 			// destSingle.path is joined without a separator, so it must already end with one.
 			job.currentTitle.encodedLocation = job.destSingle.path + encodedFilename;
+			return GenerateArgs( job , job.currentTitle.ingestedLocation , job.currentTitle.encodedLocation );
+		}
 
+		/// <summary>
+		/// Backs up an existing output file unless overwriting is on, then builds the encoder
+		/// arguments from the source file into the output file.
+		/// </summary>
+		private string GenerateArgs( Job job , string sourceLocation , string encodedLocation )
+		{
+			bool streamCopy = job.streamCopyVideo;
 			if ( !job.overwriteOutputFiles )
 			{
 				try
@@ -388,19 +408,19 @@ namespace TotalImport
 					// up to .backup8; if all are taken the exception is caught and only logged,
 					// and the encoder's -y then overwrites the file.
 					int backupCount = 1;
-					if ( System.IO.File.Exists( job.currentTitle.encodedLocation ) )
+					if ( System.IO.File.Exists( encodedLocation ) )
 					{
-						string tempPath = job.currentTitle.encodedLocation;
+						string tempPath = encodedLocation;
 						do
 						{
-							tempPath = job.currentTitle.encodedLocation + ".backup" + backupCount++;
+							tempPath = encodedLocation + ".backup" + backupCount++;
 							if ( backupCount == 10 )
 							{
 								throw new System.Exception( "Too many backup files" );
 							}
 						} while ( System.IO.File.Exists( tempPath ) );
 
-						System.IO.File.Copy( job.currentTitle.encodedLocation , tempPath );
+						System.IO.File.Copy( encodedLocation , tempPath );
 					}
 				}
 				catch ( System.Exception )
@@ -413,7 +433,7 @@ namespace TotalImport
 			// Re-encoding pins min, max and average rate to one value for constant bitrate, with
 			// GOP 15, two B-frames and interlaced DCT and motion estimation.
 			if ( !streamCopy )
-				strArgs = "-i \"" + job.currentTitle.ingestedLocation + "\" "
+				strArgs = "-i \"" + sourceLocation + "\" "
 				+ "-y "
 				+ " -f " + job.destVideoCodec
 				+ " -minrate " + job.destVideoBitrateString
@@ -423,15 +443,15 @@ namespace TotalImport
 				+ extraFFMpegParams
 				+ "  -acodec " + job.destAudioCodec
 				+ " -ab " + job.destAudioBitrateString
-				+ " -g 15 -bf 2 -ildct -ilme " + "\"" + job.currentTitle.encodedLocation + "\"";
+				+ " -g 15 -bf 2 -ildct -ilme " + "\"" + encodedLocation + "\"";
 			else if ( streamCopy == true )
-				strArgs = "-i \"" + job.currentTitle.ingestedLocation + "\" "
+				strArgs = "-i \"" + sourceLocation + "\" "
 				+ "-y "
 				+ " -vcodec copy  "
 				+ extraFFMpegParams
 				+ "  -acodec " + job.destAudioCodec
 				+ " -ab " + job.destAudioBitrateString
-				+ " \"" + job.currentTitle.encodedLocation + "\"";
+				+ " \"" + encodedLocation + "\"";
 			return strArgs;
 		}
 		private void ParseFFMpegStatusString( string str )

@@ -9,7 +9,7 @@ namespace TotalImport
 {
     /// <summary>
     /// Runs a job's transfer on a BackgroundWorker and turns the worker callbacks into Transfer
-    /// events; File jobs start no work at all.
+    /// events.
     /// </summary>
     class Transfer
     {
@@ -57,6 +57,7 @@ namespace TotalImport
                     TransferDVD(job);
                     break;
                 case Job.JobType.File:
+                    worker.RunWorkerAsync();
                     break;
             }
 
