@@ -115,8 +115,7 @@ namespace TotalImport
                         }
                     }
                     return false;
-                // The changer reads titles from the same single-DVD object as a plain DVD job, so
-                // the scan is the same.
+                // The changer scans the titles of its current disc the same way.
                 case JobType.DVDChanger:
                     for (int i = 1; i < DVD.maxNumTitles; i++)
                     {
@@ -322,8 +321,7 @@ namespace TotalImport
         //gets current DVD
         public DVD currentDVD
         {
-            // Changer jobs also return the single DVD object; sourceDVDmulti is never returned
-            // here.
+            // Changer jobs return the disc of sourceDVDmulti at currentDVDIndex.
             get
             {
                 switch (_jobType)
@@ -333,7 +331,7 @@ namespace TotalImport
                     case JobType.File:
                         return null;
                     case JobType.DVDChanger:
-                        return _sourceDVDsingle;
+                        return _sourceDVDmulti[_currentDVDIndex];
                     default:
                         return null;
 
@@ -362,7 +360,7 @@ namespace TotalImport
                     case JobType.File:
                         return null;
                     case JobType.DVDChanger:
-                        return _sourceDVDsingle.titles[_currentTitleIndex];
+                        return _sourceDVDmulti[_currentDVDIndex].titles[_currentTitleIndex];
                     default: return null;
                 }
             }

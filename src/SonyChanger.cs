@@ -86,7 +86,7 @@ namespace TotalImport
             try
             {
                 exeName = "mtx.exe";
-                exePath = Directory.GetCurrentDirectory() + "\\";
+                exePath = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
             }
             catch (Exception ex)
             {

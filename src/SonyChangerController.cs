@@ -149,10 +149,10 @@ namespace TotalImport
 			// if we're looking for an available slot, try to insert the disc
 			if (_currentAction == Actions.insertfirstavailable)
 			{
-				// Asks the changer for a free slot near the slot the loaded disc came from. The
-				// slot it picks is not stored in tempSlotNum, so changer_InsertSuccess only marks
-				// a slot filled if tempSlotNum already holds a value above zero.
-				changer.CmdInsert(changer.FirstAvailableSlot(loadedDiscSlotNum));
+				// Asks the changer for a free slot other than the one the loaded disc came from,
+				// and keeps it in tempSlotNum so that changer_InsertSuccess marks that slot filled.
+				tempSlotNum = changer.FirstAvailableSlot(loadedDiscSlotNum);
+				changer.CmdInsert(tempSlotNum);
 			}
 				// if we're ejecting all slots, go for the first filled one
 			else if (_currentAction == Actions.ejectallslots)
