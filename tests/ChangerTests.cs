@@ -109,5 +109,21 @@ namespace Tests
             Assert.Equal("changer1", found.source);
             Assert.True(controller.detected);
         }
+
+        [Fact]
+        public void LoadingAnEmptySlotReportsTheChangersError()
+        {
+            NewChanger("changer0");
+            SonyChangerController controller = new SonyChangerController();
+            ChangerEventArgs error = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            controller.LoadDiscSetupError += delegate (object sender, ChangerEventArgs args) { error = args; done.Set(); };
+
+            controller.LoadDiscForSettings(5);
+
+            Assert.True(done.WaitOne(30000));
+            Assert.Equal("source Element Address 5 is Empty", error.error);
+            Assert.False(controller.busy);
+        }
     }
 }
