@@ -604,6 +604,8 @@ namespace TotalImport
                 System.Threading.Thread.Sleep(2000);
             }
             
+            if (process != null)
+                process.Dispose();
             process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
@@ -649,6 +651,13 @@ namespace TotalImport
                         e.Cancel = true;
                         break;
                     }
+                }
+                // The readers are waited for, so that the tool's last lines are parsed before the
+                // command completes and none of them reaches the next command.
+                if (!e.Cancel)
+                {
+                    StdErrThread.Join();
+                    StdOutThread.Join();
                 }
             }
             catch (Win32Exception ex)
@@ -703,7 +712,6 @@ namespace TotalImport
                         {
                             _slot[Convert.ToInt32(m.Groups[1].ToString())] = false;
                         }
-                        break;
                     }
 
                     // The status listing ends with element 201. Seeing that line means the whole
@@ -855,6 +863,7 @@ namespace TotalImport
         void FireUnloadSuccessEvent()
         {
             ChangerEventArgs changerArgs = new ChangerEventArgs();
+            changerArgs.slot = curCmdInfo.slotNum;
 
             if (UnloadSuccess != null)
             {

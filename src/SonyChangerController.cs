@@ -100,15 +100,15 @@ namespace TotalImport
 			changer.Busy += new SonyChanger.BusyEvent(changer_Busy);
 			changer.Cancelled += new SonyChanger.CancelledEvent(changer_Cancelled);
 			changer.ProcessOutput += new SonyChanger.ProcessOutputEvent(changer_ProcessOutput);
-			// Failure to start the changer is not thrown to the caller. It is only reported
-			// through GenericError, and at this point no handler can be attached yet.
+			// Failure to start the changer is thrown to the caller, since at this point no handler
+			// can be attached to GenericError yet.
 			try
 			{
 				changer.Init(0);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				FireGenericErrorEvent("Could not initialize changer executible");
+				throw new Exception("Could not initialize changer executible", ex);
 			}
 		}
 
@@ -303,11 +303,10 @@ namespace TotalImport
 			// as still loaded.
 			changer.slot[0] = false;
 			loadedDiscSlotNum = 0;
-			// On unload-before-load, tempSlotNum already holds the slot to be loaded next rather
-			// than the slot the disc went back to. So this marks the target slot as filled, and
-			// the load that follows clears it again.
-			if (tempSlotNum>0)
-				changer.slot[tempSlotNum] = true;
+			// The slot the disc went back to is marked filled; on unload-before-load tempSlotNum
+			// already holds the slot to be loaded next.
+			if (changerArgs.slot>0)
+				changer.slot[changerArgs.slot] = true;
 			FireContentsUpdatedEvent(changerArgs);
 			if (_currentAction == Actions.unloadbeforeloadsettings)
 			{
@@ -439,7 +438,7 @@ namespace TotalImport
 			if(changer.slot[0])
 			{
 				_currentAction = Actions.unloaddisc;
-				changer.CmdUnload(loadedDiscSlotNum);
+				changer.CmdUnload(loadedDiscSlotNum != 0 ? loadedDiscSlotNum : changer.FirstAvailableSlot(0));
 			}
 			else
 				FinishedAction();

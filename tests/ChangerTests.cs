@@ -61,7 +61,8 @@ namespace Tests
 
         /// <summary>
         /// With the disc of slot 3 in the drive, an inserted disc goes to slot 2, the first free
-        /// slot; eject all then hands out the discs of slots 1 and 2 and leaves the drive's disc.
+        /// slot; loading slot 1 puts the disc of slot 3 back first; eject all then hands out the
+        /// discs of slots 2 and 3 and leaves the drive's disc.
         /// </summary>
         [Fact]
         public void InsertGoesToTheFirstFreeSlotAndEjectAllEmptiesTheSlots()
@@ -84,6 +85,9 @@ namespace Tests
             Assert.True(done.WaitOne(30000));
 
             Assert.True(Directory.Exists(Path.Combine(changer, "2")));
+            Assert.Equal(198, controller.NumAvailableSlots());
+            controller.LoadDiscForSettings(1);
+            Assert.True(done.WaitOne(30000));
             Assert.Equal(198, controller.NumAvailableSlots());
 
             controller.EjectAllSlots();

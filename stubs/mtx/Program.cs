@@ -42,7 +42,7 @@ namespace MtxStub
                     Console.WriteLine("Data Transfer Element 0:" + State(Disc(device, "drive")));
                     for (int slot = 1; slot < ImportExport; slot++)
                         Console.WriteLine("      Storage Element " + slot + ":" + State(Disc(device, slot.ToString())));
-                    Console.WriteLine("      Storage Element 201 IMPORT/EXPORT:" + State(Disc(device, "201")));
+                    Console.WriteLine("      Storage Element 201:" + State(Disc(device, "201")));
                     return 0;
                 case "load":
                     return Move(device, args[arg + 1], "drive", "Loading media from Storage Element " + args[arg + 1] + " into drive 0...");
