@@ -53,8 +53,7 @@ namespace TotalImport
 
 
         /// <summary>
-        /// Subscribes to the changer events once here; Start subscribes again, so each Start adds
-        /// another set of handlers.
+        /// Subscribes to the changer events once, here.
         /// </summary>
         public Ingest(SonyChangerController changerCtl)
         {   
@@ -178,8 +177,6 @@ namespace TotalImport
             errorMsg = "";
 
             this.job = job;
-
-            RegisterChangerEvents();
 
             // For a changer job, currentDVD.slotNum picks the slot to load.
             if (job.jobType == Job.JobType.DVDChanger)
@@ -359,9 +356,8 @@ namespace TotalImport
                         vobStream.Write(buffer, 0, readBuff);
 
                         // Percent is of the current part, not the whole title: 32000 of 64000
-                        // bytes gives 50. An empty part divides by zero and ends up in the error
-                        // path.
-                        percent = (int)(read * 100 / readLength);
+                        // bytes gives 50. An empty part counts as whole.
+                        percent = readLength == 0 ? 100 : (int)(read * 100 / readLength);
                         // Reports only when the whole percent changes, so at most about 101
                         // reports per part.
                         if (percent != lastpercent)

@@ -85,7 +85,15 @@ namespace TotalImport
 					}
 					break;
 				case Job.JobType.File:
-					FireFinishedEvent();
+					if ( e.Cancelled )
+						FireCancelledEvent();
+					else if ( e.Error != null )
+					{
+						job.errorCount++;
+						FireErrorEvent( e.Error.ToString() );
+					}
+					else
+						FireFinishedEvent();
 					break;
 				case Job.JobType.DVDChanger:
 					if ( e.Cancelled )
@@ -131,6 +139,8 @@ namespace TotalImport
 		{
 			// Both streams are redirected and drained on separate threads, so the encoder cannot
 			// block on a full pipe while this loop waits.
+			if ( process != null )
+				process.Dispose();
 			process = new Process();
 			process.StartInfo.UseShellExecute = false;
 			process.StartInfo.RedirectStandardOutput = true;
@@ -167,6 +177,16 @@ namespace TotalImport
 					e.Cancel = true;
 					break;
 				}
+			}
+			// The readers are waited for, so that the title's last lines are reported before it
+			// completes and none of them reads the next title's process. An encoder that failed,
+			// on bad arguments or a full disk, ends the title as an error.
+			if ( !e.Cancel )
+			{
+				stdoutThread.Join();
+				stderrThread.Join();
+				if ( process.ExitCode != 0 )
+					throw new Exception( "The encoder exited with code " + process.ExitCode );
 			}
 			// The result is set even after a cancel; the completion handler only looks at
 			// Cancelled and Error.
@@ -263,7 +283,8 @@ namespace TotalImport
 		}
 		/// <summary>
 		/// The status object is created fresh per job, not per title, so the duration parsed for
-		/// one title stays until the next Duration line replaces it.
+		/// one title stays until the next Duration line replaces it; its bad-duration flag is
+		/// cleared for each title.
 		/// </summary>
 		public void Start( Job job , string extraFFMpegParams )
 		{
@@ -311,6 +332,7 @@ namespace TotalImport
 		private void SpawnFFMPEGProcessForDVD( Job job )
 		{
 			string argsString = GenerateArgsDVD( job );
+			status.badDuration = false;
 			// RunWorkerAsync throws if the worker is still busy, so this must only run after the
 			// previous title's completion.
 			worker.RunWorkerAsync( argsString );
@@ -461,7 +483,7 @@ namespace TotalImport
 			// Groups 2, 5 and 6 hold frame, size and whole seconds of time; the "time=" part needs
 			// digits, so a clock-style time such as 00:01:02 does not match.
 			string progressMatchText = "^frame=(\\s+)?(.+)\\sq=(\\d+).+size=(\\s+)?(\\d+)\\S\\S\\stime=(\\d+).+bitrate=(\\d+).+";
-			string durationMatchText = "Duration:\\s(\\d+):(\\d+):(\\S+).\\d,.+";
+			string durationMatchText = "Duration:\\s(\\d+):(\\d+):(\\d+)\\.\\d+,.+";
 			MatchCollection matches = Regex.Matches( str , progressMatchText );
 
 
@@ -473,7 +495,7 @@ namespace TotalImport
 				status.currentSize = Convert.ToInt32( matches[0].Groups[5].ToString() );
 				status.currentTimeSecs = Convert.ToInt32( matches[0].Groups[6].ToString() );
 				// A time past the known duration flags the duration as bad, and the percentage is
-				// 0 from then on.
+				// 0 for the rest of the title.
 				if ( status.currentTimeSecs > status.durationSecs )
 				{
 					status.badDuration = true;

@@ -134,7 +134,7 @@ namespace Tests
             FFMpegStatus status = new FFMpegStatus();
             statusField.SetValue(transcode, status);
 
-            parse.Invoke(transcode, new object[] { "  Duration: 00:01:40.8, start: 0.000000, bitrate: 4339 kb/s" });
+            parse.Invoke(transcode, new object[] { "  Duration: 00:01:40.83, start: 0.000000, bitrate: 4339 kb/s" });
             parse.Invoke(transcode, new object[] { "frame=  750 q=2.5 size=     404kB time=25.0 bitrate=1102.4kbits/s speed=24.7x" });
             Assert.Equal(100, status.durationSecs);
             Assert.Equal(750, status.currentFrame);

@@ -47,5 +47,35 @@ namespace Tests
             Assert.True(new FileInfo(Path.Combine(output, "Show-clip.mpg")).Length > 0);
             Assert.True(new FileInfo(Path.Combine(output, "clip.mpg")).Length > 0);
         }
+
+        /// <summary>
+        /// An encoder that refuses its arguments (an unknown output format) ends a DVD title and a
+        /// file in an error; each job is tried once more, then the queue goes on.
+        /// </summary>
+        [Fact]
+        public void FailingEncoderEndsDVDAndFileJobsInAnError()
+        {
+            Helpers.BinPath();
+            string root = Helpers.NewFolder();
+            string output = Path.Combine(root, "out");
+            Directory.CreateDirectory(output);
+            Helpers.MakeClip(Path.Combine(root, "clip.vob"), 1);
+            Data data = new Data();
+            data.jobList.Add(Helpers.DVDJob(Helpers.MakeDisc(Path.Combine(root, "disc"), 1), root, output));
+            data.jobList[0].sourceDVDsingle.titles[1].selected = true;
+            data.jobList.Add(FileJob(Path.Combine(root, "clip.vob"), output, "Show"));
+            foreach (Job job in data.jobList)
+                job.destVideoCodec = "nosuchformat";
+            Dispatcher dispatcher = new Dispatcher(data, new SonyChangerController());
+            int errors = 0;
+            dispatcher.TranscodeError += delegate { errors++; dispatcher.Continue(); };
+
+            Assert.True(Helpers.RunBatch(dispatcher, 60));
+
+            Assert.Equal(4, errors);
+            Assert.All(data.jobList, job => Assert.Equal(Job.JobStatus.error, job.jobStatus));
+            Assert.False(data.jobList[0].sourceDVDsingle.titles[1].finished);
+            Assert.Empty(Directory.GetFiles(output));
+        }
     }
 }

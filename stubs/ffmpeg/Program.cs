@@ -1,9 +1,9 @@
 // Stand-in for the ffmpeg.exe that TotalImport drives (an old Windows build): it hands the job to
 // Debian's ffmpeg and speaks to TotalImport the way that build did. The backslashes of its
-// arguments become '/', -ildct and -ilme become "-flags +ildct+ilme", and the Duration and
-// frame= lines of ffmpeg's output are rewritten to the old form: no fps= field, the time in
-// seconds and one decimal in Duration. It exits with ffmpeg's code; ffmpeg is started through
-// setpriv so that it dies with this process when TotalImport kills it.
+// arguments become '/', -ildct and -ilme become "-flags +ildct+ilme", and the frame= lines of
+// ffmpeg's output are rewritten to the old form: no fps= field and the time in seconds. It exits
+// with ffmpeg's code; ffmpeg is started through setpriv so that it dies with this process when
+// TotalImport kills it.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -76,7 +76,6 @@ namespace FFMpegStub
 
         static string Rewrite(string line)
         {
-            line = Regex.Replace(line, @"Duration: (\d+:\d+:\d+\.\d)\d*", "Duration: $1");
             if (!line.StartsWith("frame="))
                 return line;
             line = Regex.Replace(line, @" fps=\s*\S+", "");
