@@ -258,9 +258,7 @@ namespace TotalImport
         /// </summary>
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int percent = e.ProgressPercentage;
-
-            FireProgressEvent(percent, source);
+            FireProgressEvent(e.ProgressPercentage, source);
         }
         /// <summary>
         /// Any failure or cancel deletes every ingested file for the job; only an error also raises
@@ -351,7 +349,7 @@ namespace TotalImport
                         }
                         byte[] buffer = new byte[FILE_READ_BUFFER_SIZE];
                         readBuff = readBuffStream.Read(buffer, 0, FILE_READ_BUFFER_SIZE);
-                        read += (long)readBuff;
+                        read += readBuff;
                         // The last read returns 0 and writes nothing, which ends the loop.
                         vobStream.Write(buffer, 0, readBuff);
 

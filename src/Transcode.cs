@@ -199,12 +199,11 @@ namespace TotalImport
 			{
 				TranscodeEventArgs args = new TranscodeEventArgs();
 				args.status = status;
-				int val = 0;
 				try
 				{
 					// The value passed is always 0; the real percentage is worked out from the
 					// text in worker_ProgressChanged.
-					worker.ReportProgress( val , args );
+					worker.ReportProgress( 0 , args );
 				}
 				catch ( Exception )
 				{
@@ -219,10 +218,9 @@ namespace TotalImport
 			{
 				TranscodeEventArgs args = new TranscodeEventArgs();
 				args.status = status;
-				int val = 0;
 				try
 				{
-					worker.ReportProgress( val , args );
+					worker.ReportProgress( 0 , args );
 				}
 				catch ( Exception )
 				{
